@@ -27,6 +27,11 @@ public sealed class DrarinoGameSession
     public DrarinoQuestion? CurrentQuestion { get; private set; }
     public int PointValue => PointValues[Round - 1];
     /// <summary>
+    /// The point value of any round from 1 to 6, for screens that work on a round other than the
+    /// current one.
+    /// </summary>
+    public static int GetPointValue(int round) => PointValues[round - 1];
+    /// <summary>
     /// The fifth question of every round is the bonus wager.
     /// </summary>
     public bool IsBonus => QuestionInRound == 5;

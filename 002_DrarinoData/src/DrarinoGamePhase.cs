@@ -1,0 +1,11 @@
+namespace Drarino.Data;
+
+public enum DrarinoGamePhase
+{
+    ReadyToLoad,
+    QuestionLoaded,
+    QuestionShown,
+    ScoresEntered,
+    AnswerShown,
+    Complete
+}

@@ -1,0 +1,8 @@
+namespace Drarino.Data;
+
+public sealed record DrarinoLegacyResultExportRow(
+    string TeamName,
+    int TeamNumber,
+    int Players,
+    int Total,
+    int LeagueNumber);
