@@ -68,6 +68,7 @@ internal sealed class DrarinoMainWindow : Window
         root.Children.Add(new Border { Child = question, BorderBrush = Brushes.LightGray, BorderThickness = new Thickness(0, 1, 0, 1) });
 
         var actions = Row(root);
+        actions.Children.Add(DialogButton("Teams", false, () => new TeamsEditorWindow(_controller.TeamsState(), _controller.HandleRequestAsync) { Owner = this }.ShowDialog()));
         actions.Children.Add(DialogButton("Load Question", true, () => Session.LoadQuestion()));
         actions.Children.Add(DialogButton("Show Question", false, ShowQuestion));
         actions.Children.Add(DialogButton("Show Answer", false, ShowAnswer));
