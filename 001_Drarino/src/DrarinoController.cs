@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -16,8 +17,14 @@ namespace Drarino;
 /// </summary>
 internal sealed class DrarinoController
 {
+    private static readonly JsonSerializerOptions ScorePayloadOptions = new(JsonSerializerDefaults.Web);
     private readonly App _app;
     private DrarinoMainWindow? _mainWindow;
+    private ScoresEditorWindow? _scoresWindow;
+    /// <summary>
+    /// The round the results window shows; its replies are that round's state.
+    /// </summary>
+    private string _scoresRound = string.Empty;
 
     public DrarinoController(App app)
     {
@@ -28,12 +35,16 @@ internal sealed class DrarinoController
     internal DrarinoScoreDatabase Scores { get; private set; } = null!;
     internal DrarinoLegacyDatabase? QuestionSet { get; private set; }
     internal DrarinoGameSession? Session { get; private set; }
+    internal DrarinoMusicPlayer Player { get; private set; } = null!;
 
     public void Start()
     {
         Settings = DrarinoSettings.Load();
         Scores = new DrarinoScoreDatabase(Path.Combine(DrarinoSettings.Folder, "DrarinoScores.db"));
         if (!string.IsNullOrWhiteSpace(Settings.QuestionSetPath)) OpenQuestionSet(Settings.QuestionSetPath);
+        Player = new DrarinoMusicPlayer();
+        Player.SetFolder(Settings.MusicFolder);
+        Player.TrackChanged += track => _scoresWindow?.UpdateAudioState(new HostState { MessageType = "music", CurrentTrack = track });
 
         _mainWindow = new DrarinoMainWindow(this);
         _mainWindow.Closed += (_, _) => Stop();
@@ -63,13 +74,14 @@ internal sealed class DrarinoController
         try
         {
             if (area == "teams") RunTeamsCommand(command, payload);
+            else if (area == "scores") RunScoresCommand(command, payload);
         }
         catch (Exception e) when (e is ArgumentException or InvalidOperationException)
         {
             error = e.Message;
         }
 
-        var state = TeamsState();
+        var state = area == "teams" ? TeamsState() : ScoresState(_scoresRound);
         state.ErrorMessage = error;
         return Task.FromResult(state);
     }
@@ -118,6 +130,103 @@ internal sealed class DrarinoController
                 break;
         }
     }
+
+    internal Task AudioCommandAsync(string command, string value)
+    {
+        Player.Run(command, value);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The name CreateGameRounds gives a question's score round: "Round 2-3", or "Round 2-Bonus"
+    /// for question 5.
+    /// </summary>
+    internal static string RoundName(int round, int questionInRound) =>
+        $"Round {round}-{(questionInRound == 5 ? "Bonus" : questionInRound)}";
+
+    /// <summary>
+    /// Opens the results window on a round, owned by the main window, until it closes.
+    /// </summary>
+    internal void ShowScores(string round)
+    {
+        _scoresRound = round;
+        _scoresWindow = new ScoresEditorWindow(ScoresState(round), HandleRequestAsync, AudioCommandAsync) { Owner = _mainWindow };
+        try { _scoresWindow.ShowDialog(); }
+        finally { _scoresWindow = null; }
+    }
+
+    internal HostState ScoresState(string round)
+    {
+        var rounds = Session?.SelectedRounds ?? 0;
+        var isBonus = round.EndsWith("-Bonus", StringComparison.Ordinal);
+        var totals = Scores.GetResultsView().ToDictionary(r => r.TeamId, r => r.Total);
+        var current = Session?.CurrentQuestion is null ? null : RoundName(Session.Round, Session.QuestionInRound);
+        return new HostState
+        {
+            Rounds = Enumerable.Range(1, rounds).SelectMany(r => Enumerable.Range(1, 5).Select(q => RoundName(r, q))).ToArray(),
+            SelectedRound = round,
+            ScoreRows = Scores.GetRoundScores(round).Select(s => new ScoreRow
+            {
+                TeamId = s.TeamId,
+                TeamName = s.TeamName,
+                TeamNumber = s.TeamNumber,
+                Entered = s.AnswerEntered,
+                EnteredMarker = !s.AnswerEntered ? "Not entered" : isBonus ? $"Bonus {s.Score}" : s.Answer,
+                DoublePoints = s.DoublePoints,
+                DoublePointsAvailable = s.DoublePointsAvailable,
+                BonusScoreText = s.AnswerEntered ? s.Score.ToString() : string.Empty,
+                BonusScore = s.AnswerEntered ? s.Score : 0,
+                TotalScore = totals.GetValueOrDefault(s.TeamId)
+            }).ToArray(),
+            UtilityIsBonus = isBonus,
+            PointValue = PointValue(round),
+            UtilityCorrectAnswer = current == round ? Session!.CurrentQuestion!.Answer : string.Empty,
+            MusicTrack = Player.CurrentTrack
+        };
+    }
+
+    private void RunScoresCommand(string command, string payload)
+    {
+        if (command == "request_scores")
+        {
+            _scoresRound = payload;
+            return;
+        }
+
+        // The window sends one JSON object, or an array of them for the save-all commands.
+        var entries = payload.TrimStart().StartsWith('[')
+            ? JsonSerializer.Deserialize<ScoreCommand[]>(payload, ScorePayloadOptions)!
+            : [JsonSerializer.Deserialize<ScoreCommand>(payload, ScorePayloadOptions)!];
+        foreach (var entry in entries)
+        {
+            _scoresRound = entry.Round;
+            switch (command)
+            {
+                case "score_answer":
+                    Scores.EnterStandardResult(entry.Round, entry.TeamId, entry.Answer == "Correct" ? PointValue(entry.Round) : 0, entry.Answer ?? string.Empty);
+                    break;
+                case "score_clear":
+                    Scores.ClearResult(entry.Round, entry.TeamId);
+                    break;
+                case "score_double":
+                    Scores.SetDoublePoints(entry.Round, entry.TeamId, entry.Enabled);
+                    break;
+                case "score_bonus_all":
+                    Scores.SaveBonusResult(entry.Round, entry.TeamId, entry.BonusScore);
+                    break;
+                case "score_corrections_all":
+                    Scores.AddScoreCorrection(entry.Round, entry.TeamId, entry.Adjustment);
+                    break;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The point value of the game round that a score round such as "Round 2-3" belongs to.
+    /// </summary>
+    private static int PointValue(string round) => DrarinoGameSession.GetPointValue(int.Parse(round.Split(' ', '-')[1]));
+
+    private sealed record ScoreCommand(string Round, string TeamId, string? Answer, bool Enabled, int BonusScore, int Adjustment);
 
     private void Stop()
     {

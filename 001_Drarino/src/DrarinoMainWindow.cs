@@ -22,7 +22,7 @@ internal sealed class DrarinoMainWindow : Window
 {
     private readonly DrarinoController _controller;
     private readonly TextBox _host = Box(), _event = Box(), _venue = Box(), _recoverRound = Box("1", 60), _recoverQuestion = Box("1", 60);
-    private readonly TextBlock _questionSetPath = new() { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+    private readonly TextBlock _questionSetPath = PathText(), _musicFolder = PathText();
     private readonly ComboBox _rounds = new() { ItemsSource = new[] { 4, 5, 6 }, SelectedIndex = 0, Width = 70, VerticalContentAlignment = VerticalAlignment.Center };
     private readonly TextBlock _roundLabel = new() { FontSize = 22, FontWeight = FontWeights.SemiBold };
     private readonly TextBlock _category = Detail(), _question = Detail(), _answer = Detail(), _notes = Detail(), _image = Detail();
@@ -46,10 +46,16 @@ internal sealed class DrarinoMainWindow : Window
 
         var questionSet = Row(root);
         questionSet.Children.Add(Label("Question set"));
-        _questionSetPath.Text = controller.Settings.QuestionSetPath; _questionSetPath.Width = 480;
+        _questionSetPath.Text = controller.Settings.QuestionSetPath;
         questionSet.Children.Add(_questionSetPath);
         questionSet.Children.Add(DialogButton("Open…", false, OpenQuestionSet));
         questionSet.Children.Add(DialogButton("Check Questions", false, CheckQuestions));
+
+        var music = Row(root);
+        music.Children.Add(Label("Music folder"));
+        _musicFolder.Text = controller.Settings.MusicFolder;
+        music.Children.Add(_musicFolder);
+        music.Children.Add(DialogButton("Choose…", false, ChooseMusicFolder));
 
         var game = Row(root);
         AddLabelled(game, "Rounds", _rounds);
@@ -71,6 +77,7 @@ internal sealed class DrarinoMainWindow : Window
         actions.Children.Add(DialogButton("Teams", false, () => new TeamsEditorWindow(_controller.TeamsState(), _controller.HandleRequestAsync) { Owner = this }.ShowDialog()));
         actions.Children.Add(DialogButton("Load Question", true, () => Session.LoadQuestion()));
         actions.Children.Add(DialogButton("Show Question", false, ShowQuestion));
+        actions.Children.Add(DialogButton("Enter Scores", false, EnterScores));
         actions.Children.Add(DialogButton("Show Answer", false, ShowAnswer));
         actions.Children.Add(DialogButton("Scoreboard", false, ShowScoreboard));
         actions.Children.Add(DialogButton("Export Results", false, ExportResults));
@@ -83,6 +90,7 @@ internal sealed class DrarinoMainWindow : Window
     private IntPtr Handle => new WindowInteropHelper(this).Handle;
 
     private static TextBox Box(string text = "", double width = 180) => new() { Text = text, Width = width, Padding = new Thickness(6, 4, 6, 4), Margin = new Thickness(0, 0, 12, 0), VerticalContentAlignment = VerticalAlignment.Center };
+    private static TextBlock PathText() => new() { Width = 480, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
     private static TextBlock Detail() => new() { TextWrapping = TextWrapping.Wrap, MaxWidth = 820 };
     private static TextBlock Label(string text) => new() { Text = text, Width = 110, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
     private static StackPanel Row(Panel parent)
@@ -141,6 +149,16 @@ internal sealed class DrarinoMainWindow : Window
         _questionSetPath.Text = dialog.FileName;
     }
 
+    private void ChooseMusicFolder()
+    {
+        var dialog = new OpenFolderDialog { Title = "Choose the music folder" };
+        if (dialog.ShowDialog(this) != true) return;
+        _controller.Settings.MusicFolder = dialog.FolderName;
+        _controller.Settings.Save();
+        _controller.Player.SetFolder(dialog.FolderName);
+        _musicFolder.Text = dialog.FolderName;
+    }
+
     private void CheckQuestions()
     {
         var questionSet = _controller.QuestionSet ?? throw new InvalidOperationException("Open a question set first.");
@@ -174,6 +192,18 @@ internal sealed class DrarinoMainWindow : Window
         }
         Session.ShowQuestion();
         Send(QuestionMessage("question", withAnswer: false));
+    }
+
+    /// <summary>
+    /// Opens the results window on the loaded question's round (question 1 of the round before its
+    /// first question). Closing it while the question is shown lets Show Answer follow.
+    /// </summary>
+    private void EnterScores()
+    {
+        var session = Session;
+        if (session.SelectedRounds == 0) throw new InvalidOperationException("Start or recover a game before entering scores.");
+        _controller.ShowScores(DrarinoController.RoundName(session.Round, Math.Max(1, session.QuestionInRound)));
+        if (session.Phase == DrarinoGamePhase.QuestionShown) session.EnterScores();
     }
 
     private void ShowAnswer()
