@@ -115,7 +115,8 @@ internal sealed class DrarinoMainWindow : Window
 
     /// <summary>
     /// Runs one button's work. An error from the session, the databases or the files shows in the
-    /// status line; the loaded question and Recover Game are refreshed either way.
+    /// status line. Recover Game is refreshed after work that succeeds, the loaded question either
+    /// way.
     /// </summary>
     private void Run(Action action)
     {

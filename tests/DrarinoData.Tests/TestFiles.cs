@@ -25,8 +25,7 @@ public sealed class TestFiles : IDisposable
         // Touching a Drarino.Data type first runs its module initializer, which maps the native
         // library onto the encrypting build.
         var database = new DrarinoLegacyDatabase(QuestionSetPath);
-        using var connection = new SQLiteConnection($"Data Source={QuestionSetPath};Version=3;Password={Password};");
-        connection.Open();
+        using var connection = Open();
         Execute(connection, $"CREATE TABLE data (id INTEGER PRIMARY KEY, question TEXT, a4 TEXT, category TEXT, notes TEXT, {(withImageName ? "image_name TEXT, " : string.Empty)}rank INTEGER, question_type TEXT, used INTEGER)");
         for (var round = 1; round <= 6; round++)
         {
@@ -41,9 +40,15 @@ public sealed class TestFiles : IDisposable
     /// </summary>
     public void Edit(string sql)
     {
-        using var connection = new SQLiteConnection($"Data Source={QuestionSetPath};Version=3;Password={Password};");
-        connection.Open();
+        using var connection = Open();
         Execute(connection, sql);
+    }
+
+    private SQLiteConnection Open()
+    {
+        var connection = new SQLiteConnection($"Data Source={QuestionSetPath};Version=3;Password={Password};");
+        connection.Open();
+        return connection;
     }
 
     private static void Insert(SQLiteConnection connection, int id, int round, string type, bool withImageName)
