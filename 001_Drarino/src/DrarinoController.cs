@@ -118,9 +118,13 @@ internal sealed class DrarinoController
         {
             case "team_add":
                 var added = Scores.AddTeam(team.Name, team.Players, team.LeagueNumber);
-                // AddTeam numbers the team itself and adds it shown; the form's choice wins.
+                // AddTeam numbers the team itself and adds it shown; the form's choice wins. If that
+                // choice is refused, the new team is taken out again and the error goes to the window.
                 if (team.Number != added.Number || team.Hidden != added.Hidden)
-                    Scores.UpdateTeam(added.Id, added.Name, team.Number, added.PlayerCount, team.Hidden, added.LeagueNumber);
+                {
+                    try { Scores.UpdateTeam(added.Id, added.Name, team.Number, added.PlayerCount, team.Hidden, added.LeagueNumber); }
+                    catch { Scores.DeleteTeam(added.Id); throw; }
+                }
                 break;
             case "team_update":
                 Scores.UpdateTeam(team.Id, team.Name, team.Number, team.Players, team.Hidden, team.LeagueNumber);
