@@ -58,7 +58,7 @@ public sealed class DrarinoLegacyDatabase
         using var connection = Open(readOnly: true);
         using var command = new SQLiteCommand("""
             SELECT rank,
-                   SUM(CASE WHEN question_type = 'bonus' THEN 0 ELSE 1 END) AS standard_count,
+                   SUM(CASE WHEN question_type = '' OR question_type IS NULL THEN 1 ELSE 0 END) AS standard_count,
                    SUM(CASE WHEN question_type = 'bonus' THEN 1 ELSE 0 END) AS bonus_count
               FROM data
              WHERE rank IS NOT NULL AND TRIM(CAST(rank AS TEXT)) <> ''

@@ -439,7 +439,7 @@ public sealed class DrarinoScoreDatabase
                    COALESCE(SUM(CASE WHEN r.Joker = 1 THEN CAST(r.Score AS INTEGER) * 2 ELSE CAST(r.Score AS INTEGER) END), 0) AS Total,
                    MIN(COALESCE(r.LastScore, 999)) AS PreviousRank
               FROM Teams t
-              JOIN Results r ON r.TeamID = t.TeamID
+              LEFT JOIN Results r ON r.TeamID = t.TeamID
              WHERE COALESCE(t.TeamHide, 0) = 0
              GROUP BY t.TeamID, t.TeamName, t.TeamNumber
              ORDER BY Total DESC, CAST(t.TeamNumber AS INTEGER), t.TeamName",

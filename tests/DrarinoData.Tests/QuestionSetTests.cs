@@ -54,9 +54,10 @@ public sealed class QuestionSetTests : IDisposable
         Assert.Equal(["Choose 4, 5, or 6 rounds."], database.ValidateGameSetup(3).Issues);
         Assert.True(database.ValidateGameSetup(6).IsValid);
 
-        _files.Edit("DELETE FROM data WHERE id IN (21, 22); UPDATE data SET question_type = 'bonus' WHERE id = 31; DELETE FROM data WHERE rank = 5");
+        _files.Edit("DELETE FROM data WHERE id IN (21, 22); UPDATE data SET question_type = 'bonus' WHERE id = 31; DELETE FROM data WHERE rank = 5; UPDATE data SET question_type = 'Bonus' WHERE id IN (41, 42)");
 
-        Assert.Equal(["Not enough valid Round 2 questions.", "Duplicate Round 3 bonus question."], database.ValidateGameSetup(4).Issues);
+        // A type other than blank or "bonus" is never picked, so it doesn't count as a standard question.
+        Assert.Equal(["Not enough valid Round 2 questions.", "Duplicate Round 3 bonus question.", "Not enough valid Round 4 questions."], database.ValidateGameSetup(4).Issues);
         Assert.Contains("No Round 5 bonus question.", database.ValidateGameSetup(5).Issues);
     }
 

@@ -143,11 +143,12 @@ public sealed class ScoreDatabaseTests : IDisposable
         _scores.UpdateTeam(elks.Id, "Elks", 4, 0, hidden: true, 0);
 
         var first = _scores.GetStandings(updateLastScore: true);
-        Assert.Equal([("Bats", 30, 1, 999), ("Cats", 30, 1, 999), ("Owls", 25, 2, 999)],
+        // Dogs has no result rows yet and still stands, with no points.
+        Assert.Equal([("Bats", 30, 1, 999), ("Cats", 30, 1, 999), ("Owls", 25, 2, 999), ("Dogs", 0, 3, 999)],
             first.Select(s => (s.TeamName, s.Total, s.Rank, s.PreviousRank)));
 
         _scores.EnterStandardResult("Round 1-2", owls.Id, 10, "Correct");
-        Assert.Equal([("Owls", 1, 2), ("Bats", 2, 1), ("Cats", 2, 1)],
+        Assert.Equal([("Owls", 1, 2), ("Bats", 2, 1), ("Cats", 2, 1), ("Dogs", 3, 999)],
             _scores.GetStandings().Select(s => (s.TeamName, s.Rank, s.PreviousRank)));
     }
 
@@ -166,7 +167,7 @@ public sealed class ScoreDatabaseTests : IDisposable
             _scores.GetResultsView());
         Assert.Equal([new DrarinoLegacyResultExportRow("Owls", 1, 3, 3, 12), new DrarinoLegacyResultExportRow("Bats", 2, 2, 0, 0), new DrarinoLegacyResultExportRow("Cats", 3, 0, 3, 0)],
             _scores.GetLegacyResultExportRows());
-        Assert.Single(_scores.GetStandings());
+        Assert.Equal(["Owls", "Bats"], _scores.GetStandings().Select(s => s.TeamName));
     }
 
     private (bool HasResult, int Score, bool AnswerEntered) Score(string round, string teamId)
