@@ -251,11 +251,9 @@ internal sealed class ScoresEditorWindow : Window
         _correctionGrid.Columns.Add(TextColumn("New Total", nameof(ScoreCorrectionRow.CorrectedTotal), .9));
     }
 
-    private static void ConfigureGridBase(DataGrid grid, object source)
+    private static void ConfigureGridBase(DataGrid grid, System.Collections.IEnumerable source)
     {
-        // The parameter is object so the same helper takes both collections. Each one must be an
-        // IEnumerable.
-        grid.ItemsSource = (System.Collections.IEnumerable)source;
+        grid.ItemsSource = source;
         grid.Margin = new Thickness(0);
         // NaN lets rows grow with the font size. MinRowHeight keeps them at least 31 high.
         grid.RowHeight = double.NaN;
@@ -469,14 +467,13 @@ internal sealed class ScoresEditorWindow : Window
 
     internal void UpdateAudioState(HostState state)
     {
-        var shared = state.MusicTrack;
+        var track = state.MusicTrack;
         // CurrentTrack is used only for "music" messages. A null track leaves the label as it is.
         // An empty or blank track shows "No track playing".
-        if (shared is null && string.Equals(state.MessageType, "music", StringComparison.OrdinalIgnoreCase))
-            shared = state.CurrentTrack;
-        if (shared is null)
+        if (track is null && string.Equals(state.MessageType, "music", StringComparison.OrdinalIgnoreCase))
+            track = state.CurrentTrack;
+        if (track is null)
             return;
-        var track = shared;
         _masterTrack.Text = string.IsNullOrWhiteSpace(track) ? "No track playing" : track;
     }
 

@@ -1,9 +1,6 @@
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Microsoft.VisualBasic;
-using System.Windows.Markup;
 
 namespace JalroRix;
 

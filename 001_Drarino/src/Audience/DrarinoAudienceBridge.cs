@@ -246,8 +246,7 @@ internal static class DrarinoAudienceBridge
             }
 
             // One compact JSON object per line, so a newline marks the end of each message.
-            string payload = JsonSerializer.Serialize(message);
-            _writer.WriteLine(payload);
+            _writer.WriteLine(JsonSerializer.Serialize(message));
             _writer.Flush();
             return true;
         }
@@ -272,9 +271,7 @@ internal static class DrarinoAudienceBridge
 
             try
             {
-                string payload = JsonSerializer.Serialize(message);
-
-                _writer.WriteLine(payload);
+                _writer.WriteLine(JsonSerializer.Serialize(message));
                 _writer.Flush();
 
                 return true;
@@ -298,14 +295,7 @@ internal static class DrarinoAudienceBridge
 
             try
             {
-                AudienceMessage message = new()
-                {
-                    Command = "shutdown"
-                };
-
-                string payload = JsonSerializer.Serialize(message);
-
-                _writer.WriteLine(payload);
+                _writer.WriteLine(JsonSerializer.Serialize(new AudienceMessage { Command = "shutdown" }));
                 _writer.Flush();
             }
             catch
@@ -367,7 +357,7 @@ internal static class DrarinoAudienceBridge
             !string.Equals(
                 screen.DeviceName,
                 hostScreen.DeviceName,
-                StringComparison.OrdinalIgnoreCase)) ?? null!;
+                StringComparison.OrdinalIgnoreCase))!;
 
         return target is not null;
     }
